@@ -88,7 +88,7 @@ namespace PelteTor.Modules
                 ErrorHandler.GetInstance().UpdateError(1003, 1);// 重启故障
                 monitor.Connected += Monitor_Connected;
                 monitor.Disconnected += Monitor_Disconnected;
-                monitor.StartAsync();
+                monitor.AttachToPoller(poller);
                 client.Options.Linger = TimeSpan.FromSeconds(5);
                 client.Connect($"tcp://{fLRCfg.IP}:{fLRCfg.Port}");
                 poller.Add(client);

@@ -178,7 +178,7 @@ namespace PelteTor.Modules
                 {
                     try
                     {
-                        if (frame.DataType == DataType.SIGNAL)
+                        if (frame.DataType == DataType.DATA2D)
                         {
                             // The position in frame.Data is taken as the ChannelID. Values for
                             // channels that have no visible source are dropped.
