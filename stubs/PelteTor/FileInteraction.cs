@@ -1,4 +1,4 @@
-// Stand-in for the workstation's library FileInteraction: writes scans as a netCDF classic file
+// Replaces the workstation's library FileInteraction (a stand-in): writes scans as a netCDF classic file
 // in the ANDI layout.
 using System.Buffers.Binary;
 using System.Drawing;

@@ -1,4 +1,4 @@
-// Stand-in for the workstation's library PelteTor.Common: XML config files, the fault register
+// Replaces the workstation's library PelteTor.Common (a stand-in): XML config files, the fault register
 // and value conversion, as far as the plug-in uses them.
 using System.Xml.Serialization;
 using PelteTor.DataDef;

@@ -1,4 +1,4 @@
-// Stand-in for the workstation's library PelteTor.DataDef: only the types and members that the
+// Replaces the workstation's library PelteTor.DataDef (a stand-in): only the types and members that the
 // plug-in and the example use.
 using System.ComponentModel;
 

@@ -1,4 +1,4 @@
-// Stand-in for the workstation's library PelteTor.Logger: appends timestamped lines to
+// Replaces the workstation's library PelteTor.Logger (a stand-in): appends timestamped lines to
 // Log/PelteTor.log under the program's folder.
 using PelteTor.Common;
 
