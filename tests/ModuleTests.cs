@@ -20,6 +20,19 @@ namespace PelteTor.Modules.Tests
         }
 
         [Fact]
+        public void TheShippedConfigLoadsFourChannelsAndTheDeviceView()
+        {
+            var module = new GARVIVEL();
+            Assert.True(module.Init(mConfig.GetRootPath() + "/Plugins/PluginGARVIVEL/SysCfg.xml", ""));
+            Assert.Equal(4, module.Signals.Count);
+
+            // Each binding names a status value that GetData serves.
+            var bind = module.GetDeviceViewCfg().BindList;
+            Assert.Equal(new[] { "激发波长", "发射波长", "灯状态" }, bind.Select(x => x.subname));
+            Assert.All(bind, x => Assert.NotNull(module.GetData(x.subname)));
+        }
+
+        [Fact]
         public void MethodItemsShowOnlyVisibleParameters()
         {
             var module = new GARVIVEL();
