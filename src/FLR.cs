@@ -125,17 +125,17 @@ namespace PelteTor.Modules
         {
             netMQTimer.Enable = true;
             IsConnected = true;
-            if (ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1005 && x.Cfg.ErrorId == 1))
+            if (ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1003 && x.Cfg.ErrorId == 1))
             {
-                ErrorHandler.GetInstance().UpdateError(1005, 1, false);
+                ErrorHandler.GetInstance().UpdateError(1003, 1, false);
             }
-            if (ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1005 && x.Cfg.ErrorId == 3))
+            if (ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1003 && x.Cfg.ErrorId == 3))
             {
-                ErrorHandler.GetInstance().UpdateError(1005, 3, false);
+                ErrorHandler.GetInstance().UpdateError(1003, 3, false);
             }
-            if (!ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1005 && x.Cfg.ErrorId == 2))
+            if (!ErrorHandler.GetInstance().Status.Any(x => x.Cfg.ModuleId == 1003 && x.Cfg.ErrorId == 2))
             {
-                ErrorHandler.GetInstance().UpdateError(1005, 2);
+                ErrorHandler.GetInstance().UpdateError(1003, 2);
             }
             Log.Info("PDA Socket connected.");
         }

@@ -203,6 +203,14 @@ namespace PelteTor.Modules
                         Log.Error(ex);
                     }
                 }
+                // The detector's replies to the status polls become the values GetData serves.
+                foreach (var (key, command) in new[] { ("激发波长", "AT+EXCIT"), ("发射波长", "AT+EMIT"), ("灯状态", "AT+LAMP") })
+                {
+                    if (fLR.keyValuePairs.TryGetValue(command, out string text) && double.TryParse(text, out double sV))
+                    {
+                        StateValue[key] = sV;
+                    }
+                }
                 await Task.Delay(1);
             }
         }
@@ -340,6 +348,7 @@ namespace PelteTor.Modules
                             if (val != null && val.Name.StartsWith("通道"))
                             {
                                 enable = (bool)val.Value;
+                                str += $"{val.Value},";
                                 // The digit in the parameter name is 1-based, while ChannelID is
                                 // 0-based. For example, "通道1" maps to ChannelID 0.
                                 var mat = System.Text.RegularExpressions.Regex.Match(val.Name, @"\d+");

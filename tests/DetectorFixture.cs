@@ -36,6 +36,9 @@ namespace PelteTor.Modules.Tests
                 }
             });
             Assert.True(Module.Init(cfg, ""));
+            // The plug-in's link loop holds a pool thread for good and a waiting test holds another;
+            // on a two-core machine the socket's completions would then wait for the pool to grow.
+            ThreadPool.SetMinThreads(8, 8);
             new Thread(Serve) { IsBackground = true }.Start();
             Module.Run();
             Assert.True(SpinWait.SpinUntil(() => Module.GetState() == ModuleState.NORMAL, 10000));

@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Text;
+using PelteTor.Common;
 using PelteTor.DataDef;
 using Xunit;
 
@@ -45,6 +46,42 @@ namespace PelteTor.Modules.Tests
             }
             Assert.Equal(new[] { "0:1,2", "0:3,4" }, got.Where(x => x.StartsWith("0:")));
             Assert.Equal(new[] { "1:10,20", "1:30,40" }, got.Where(x => x.StartsWith("1:")));
+        }
+
+        [Fact]
+        public void StatusRepliesBecomeTheStatusValues()
+        {
+            detector.Replies.Enqueue("AT+EXCIT=350");
+            detector.Replies.Enqueue("AT+LAMP=1");
+            detector.Drain();
+
+            var excitation = detector.Module.GetData("激发波长");
+            Assert.Equal(350, excitation.Value);
+            Assert.Equal(DataState.VALID, excitation.State);
+            Assert.Equal(1, detector.Module.GetData("灯状态").Value);
+        }
+
+        [Fact]
+        public void The2DMethodSendsLampBaseZeroAndEveryChannelFlag()
+        {
+            var changes = new List<string>();
+            detector.Module.SignalListChanged += (sources, change, signal) => changes.Add($"{change}:{((SignalSource)signal).SignalProcessorCfg.ChannelID}");
+            Assert.True(detector.Module.SetMtdValue(Value("FLR方法2D", ("灯开启", true), ("自动归零", true), ("通道1", true), ("激发光波长1", 350.0), ("发射波长1", 450.0), ("通道2", false))));
+
+            var lines = new List<string>();
+            while (lines.Count < 3 && detector.Received.TryTake(out string line, 10000))
+            {
+                lines.Add(line);
+            }
+            Assert.Equal(new[] { "AT+LAMP=1", "AT+BASEZERO", "AT+2DMETHOD=0,0,0,0,1,{True,350,450},{False,0,0},{0,0,0},{0,0,0}" }, lines);
+            Assert.Equal(new[] { "ItemDeleted:1" }, changes);
+        }
+
+        [Fact]
+        public void TheLinkClearsTheRestartAndDisconnectFaults()
+        {
+            var faults = ErrorHandler.GetInstance().Status.Where(x => x.Cfg.ModuleId == 1003).Select(x => x.Cfg.ErrorId);
+            Assert.Equal(new[] { 2 }, faults);
         }
 
         [Fact]
