@@ -191,12 +191,14 @@ namespace PelteTor.Modules
                 else
                 {
                     // After more than five reads without a line terminator the buffer is logged
-                    // and dropped, so a stray byte cannot block parsing forever.
+                    // and dropped, and the count starts again, so a stray byte cannot block parsing
+                    // forever.
                     if (++count > 5)
                     {
                         Log.Info($"当前错误计数:{count}");
                         Log.Info("解析数据异常:" + Encoding.ASCII.GetString(bytes.ToArray()));
                         bytes.Clear();
+                        count = 0;
                     }
                 }
             }

@@ -354,16 +354,17 @@ namespace PelteTor.Modules
                                 var mat = System.Text.RegularExpressions.Regex.Match(val.Name, @"\d+");
                                 // Visibility is only tracked while someone is subscribed to
                                 // SignalListChanged. The event fires only when visibility actually
-                                // changes, so repeated sends do not add or remove a display twice.
+                                // changes, so repeated sends do not add or remove a display twice. A
+                                // channel with no configured source changes no display.
                                 if (SignalListChanged != null && mat != null && mat.Success)
                                 {
                                     var source = signalSources.SingleOrDefault(b => b.SignalProcessorCfg.ChannelID + 1 == int.Parse(mat.Value));
-                                    if (enable && !source.Visible)
+                                    if (enable && source?.Visible == false)
                                     {
                                         SignalListChanged(this, ListChangedType.ItemAdded, source);
                                         source.Visible = true;
                                     }
-                                    else if (!enable && source.Visible)
+                                    else if (!enable && source?.Visible == true)
                                     {
                                         SignalListChanged(this, ListChangedType.ItemDeleted, source);
                                         source.Visible = false;

@@ -66,14 +66,15 @@ namespace PelteTor.Modules.Tests
         {
             var changes = new List<string>();
             detector.Module.SignalListChanged += (sources, change, signal) => changes.Add($"{change}:{((SignalSource)signal).SignalProcessorCfg.ChannelID}");
-            Assert.True(detector.Module.SetMtdValue(Value("FLR方法2D", ("灯开启", true), ("自动归零", true), ("通道1", true), ("激发光波长1", 350.0), ("发射波长1", 450.0), ("通道2", false))));
+            // The fixture configures no source for channel 3, and its flag is still sent.
+            Assert.True(detector.Module.SetMtdValue(Value("FLR方法2D", ("灯开启", true), ("自动归零", true), ("通道1", true), ("激发光波长1", 350.0), ("发射波长1", 450.0), ("通道2", false), ("通道3", true))));
 
             var lines = new List<string>();
             while (lines.Count < 3 && detector.Received.TryTake(out string line, 10000))
             {
                 lines.Add(line);
             }
-            Assert.Equal(new[] { "AT+LAMP=1", "AT+BASEZERO", "AT+2DMETHOD=0,0,0,0,1,{True,350,450},{False,0,0},{0,0,0},{0,0,0}" }, lines);
+            Assert.Equal(new[] { "AT+LAMP=1", "AT+BASEZERO", "AT+2DMETHOD=0,0,0,0,2,{True,350,450},{False,0,0},{True,0,0},{0,0,0}" }, lines);
             Assert.Equal(new[] { "ItemDeleted:1" }, changes);
         }
 
