@@ -1,25 +1,15 @@
-using Google.Protobuf;
 using NetMQ;
 using NetMQ.Monitoring;
 using NetMQ.Sockets;
 using System;
-using System.Net.WebSockets;
+using System.Collections.Concurrent;
 using System.Text;
-using System.Xml.Serialization;
+using System.Threading;
+using PelteTor.Common;
+using PelteTor.Logger;
 
 namespace PelteTor.Modules
 {
-    using NetMQ;
-    using NetMQ.Sockets;
-    using System;
-    using System.Collections.Concurrent;
-    using System.Net.WebSockets;
-    using System.Security.Cryptography;
-    using System.Threading;
-    using PelteTor.Common;
-    using PelteTor.DataDef;
-    using PelteTor.Logger;
-
     /// <summary>
     /// Polls the detector over a TCP stream socket, splits replies on CRLF and turns key=value
     /// lines into data frames on CommandQueue.

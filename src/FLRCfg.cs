@@ -1,7 +1,3 @@
-using NetMQ.Sockets;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Xml.Serialization;
 using PelteTor.DataDef;
 
 namespace PelteTor.Modules

@@ -1,4 +1,3 @@
-using FileInteraction;
 using System;
 using System.Collections.Generic;
 using System.Linq;
