@@ -12,13 +12,13 @@ namespace PelteTor.Modules
 {
     /// <summary>
     /// Polls the detector over a TCP stream socket, splits replies on CRLF and turns key=value
-    /// lines into data frames on CommandQueue.
+    /// lines into data frames on FrameQueue.
     /// </summary>
     public class FLR
     {
         private List<string> infolist = new List<string>();
         NetMQTimer netMQTimer { get; set; }
-        public ConcurrentQueue<FLRDataFrame> CommandQueue { get; set; }
+        public ConcurrentQueue<FLRDataFrame> FrameQueue { get; set; }
 
         public bool IsConnected { get; set; }
 
@@ -42,7 +42,7 @@ namespace PelteTor.Modules
             {
                 queue = new NetMQQueue<byte[]>();
 
-                CommandQueue = new ConcurrentQueue<FLRDataFrame>();
+                FrameQueue = new ConcurrentQueue<FLRDataFrame>();
 
                 send = new ConcurrentQueue<string>();
 
@@ -87,9 +87,9 @@ namespace PelteTor.Modules
 
                 // The parser runs on its own thread and blocks on the NetMQ queue, so parsing
                 // never stalls the poller.
-                Thread command = new Thread(UVCommandThread);
-                command.Priority = ThreadPriority.Lowest;
-                command.Start();
+                Thread parser = new Thread(ParseThread);
+                parser.Priority = ThreadPriority.Lowest;
+                parser.Start();
                 // Blocks until the poller stops; the sockets are disposed when it returns.
                 poller.Run();
             }
@@ -154,7 +154,7 @@ namespace PelteTor.Modules
             }
         }
 
-        private void UVCommandThread()
+        private void ParseThread()
         {
             List<byte> bytes = new List<byte>();
             byte[] signs = Encoding.ASCII.GetBytes("\r\n");
@@ -171,7 +171,7 @@ namespace PelteTor.Modules
                     count = 0;
                     foreach (var message in messages)
                     {
-                        if (!GetPDACommand(message))
+                        if (!ParseLine(message))
                         {
                             // 可能丢数据了
                             Log.Info("解析数据异常:" + Encoding.ASCII.GetString(message.ToArray()));
@@ -196,16 +196,16 @@ namespace PelteTor.Modules
 
         private IEnumerable<byte[]> GetMessage(byte[] bytes)
         {
-            IEnumerable<byte[]> valuePairs = new List<byte[]>();
+            IEnumerable<byte[]> messages = new List<byte[]>();
             var size = Math.DivRem(bytes.Length, 16, out int remainder);
             if (remainder == 0)
             {
                 for (int i = 0; i < size; i++)
                 {
-                    valuePairs = valuePairs.Append(bytes.Skip(i * 16).Take(16).ToArray());
+                    messages = messages.Append(bytes.Skip(i * 16).Take(16).ToArray());
                 }
             }
-            return valuePairs;
+            return messages;
         }
 
         /// <summary>
@@ -233,19 +233,19 @@ namespace PelteTor.Modules
 
         private List<IEnumerable<byte>> GetMessage(List<byte> bytes, byte[] signs)
         {
-            List<IEnumerable<byte>> valuePairs = new List<IEnumerable<byte>>();
+            List<IEnumerable<byte>> messages = new List<IEnumerable<byte>>();
             while (FindIndex(bytes, signs, out int index))
             {
                 // With "\r\n", size is the index of '\r' plus 1, so the taken message keeps the
                 // '\r'.
                 var size = index + signs.Length - 1;
-                valuePairs.Add(bytes.Take(size).ToList());
+                messages.Add(bytes.Take(size).ToList());
                 bytes.RemoveRange(0, size);
             }
-            return valuePairs;
+            return messages;
         }
 
-        private bool GetPDACommand(IEnumerable<byte> message)
+        private bool ParseLine(IEnumerable<byte> message)
         {
             try
             {
@@ -262,11 +262,11 @@ namespace PelteTor.Modules
                     {
                         // Keeps the queue near 10000 frames by dropping the oldest when nobody is
                         // consuming.
-                        if (CommandQueue.Count > 10000)
+                        if (FrameQueue.Count > 10000)
                         {
-                            CommandQueue.TryDequeue(out _);
+                            FrameQueue.TryDequeue(out _);
                         }
-                        CommandQueue.Enqueue(value);
+                        FrameQueue.Enqueue(value);
                         return true;
                     }
                 }

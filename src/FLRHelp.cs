@@ -46,12 +46,12 @@ namespace PelteTor.Modules
             value ??= "";
             value = value.PadLeft(6, ' ');
             string packet = $"!{deviceId}{ai}{pfc.ToString().PadLeft(2, '0')}{value}";
-            int crc = CalculateCrc(Encoding.ASCII.GetBytes(packet));
-            packet += crc.ToString().PadLeft(3, '0');
+            int checksum = CalculateChecksum(Encoding.ASCII.GetBytes(packet));
+            packet += checksum.ToString().PadLeft(3, '0');
             packet += "\n";
             return packet;
         }
-        static int CalculateCrc(byte[] data)
+        static int CalculateChecksum(byte[] data)
         {
             return data.Sum(b => b) % 256;
         }

@@ -174,7 +174,7 @@ namespace PelteTor.Modules
             // An error in one frame is logged, and the loop moves on to the next frame.
             while (true)
             {
-                while (fLR.CommandQueue.TryDequeue(out FLRDataFrame frame))
+                while (fLR.FrameQueue.TryDequeue(out FLRDataFrame frame))
                 {
                     try
                     {
@@ -250,10 +250,10 @@ namespace PelteTor.Modules
                         var pluginParams = pluginMtdItem.Params.FindAll(x => x.Sub == i);
                         if (pluginParams.Count > 0)
                         {
-                            var valueq =  value.Params.FindAll(x => pluginParams.Any(y => y.Name == x.Name));
-                            if (valueq.Count == 1)
+                            var matches =  value.Params.FindAll(x => pluginParams.Any(y => y.Name == x.Name));
+                            if (matches.Count == 1)
                             {
-                                command += $"{valueq[0].Value},";                            
+                                command += $"{matches[0].Value},";                            
                             }
                         }
                     }
@@ -288,10 +288,10 @@ namespace PelteTor.Modules
                 }
                 {
                     bool basezero = false;
-                    var lamg = value.Params.SingleOrDefault(x => x.Name == "自动归零");
-                    if (lamg != null)
+                    var autoZero = value.Params.SingleOrDefault(x => x.Name == "自动归零");
+                    if (autoZero != null)
                     {
-                        if (lamg.Value is bool s)
+                        if (autoZero.Value is bool s)
                         {
                             basezero = s;
                         }
@@ -480,10 +480,10 @@ namespace PelteTor.Modules
                 var auto = value.Params.FirstOrDefault(x => x.Name == "自动基线归零");
                 if (auto != null)
                 {
-                    bool atobase = PelteTor.Common.AConvert.ToBoolean(auto.Value);
+                    bool autoBaseLine = PelteTor.Common.AConvert.ToBoolean(auto.Value);
                     // The base-line flag goes to every signal source, including sources no longer
                     // shown.
-                    SetSignalSourceBaseLine(atobase);
+                    SetSignalSourceBaseLine(autoBaseLine);
                 }
                 return true;
             }
