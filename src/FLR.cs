@@ -51,9 +51,7 @@ namespace PelteTor.Modules
                 {
                     return true;
                 }
-                fLRCfg = new FLRCfg
-                {
-                };
+                fLRCfg = new FLRCfg();
                 mConfig.XmlWrite(sysCfg, fLRCfg);
             }
             catch (Exception ex)

@@ -515,34 +515,34 @@ namespace PelteTor.Modules
         public void SHUTTER(bool value)
         {
             if (value)
-                fLR.send.Enqueue($"AT+SHUTTER=1");
+                fLR.send.Enqueue("AT+SHUTTER=1");
             else
-                fLR.send.Enqueue($"AT+SHUTTER=0");
+                fLR.send.Enqueue("AT+SHUTTER=0");
         }
 
         public void STOP()
         {
-            fLR.send.Enqueue($"AT+STOP");
+            fLR.send.Enqueue("AT+STOP");
         }
 
         public void RESET()
         {
-            fLR.send.Enqueue($"AT+RESET");
+            fLR.send.Enqueue("AT+RESET");
         }
 
 
         public void LAMP(bool value)
         {
             if (value)
-                fLR.send.Enqueue($"AT+LAMP=1");
+                fLR.send.Enqueue("AT+LAMP=1");
             else
-                fLR.send.Enqueue($"AT+LAMP=0");
+                fLR.send.Enqueue("AT+LAMP=0");
         }
 
 
         public void BASEZERO()
         {
-            fLR.send.Enqueue($"AT+BASEZERO");
+            fLR.send.Enqueue("AT+BASEZERO");
         }
         #endregion
 

@@ -44,7 +44,7 @@ namespace PelteTor.Modules
             {
                 // The current raw value becomes the offset subtracted from later values; with no
                 // samples yet the baseline stays unchanged.
-                baseline = SignalValue - 0;
+                baseline = SignalValue;
             }
         }
 
